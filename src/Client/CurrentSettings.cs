@@ -38,7 +38,7 @@ namespace melnoLia.Client.Internal
 		private static void set(string gateway, string name, string value)
 		{
 			XmlDocument doc = load();
-			XmlElement parent = section(doc, getGateway(gateway));
+			XmlElement parent = section(doc, gateway == null ? null : getGateway(gateway));
 			XmlNode node = parent.SelectSingleNode(name) ?? parent.AppendChild(doc.CreateElement(name));
 			node.InnerText = value;
 			doc.Save(getConfigFilePath());

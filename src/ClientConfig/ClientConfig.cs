@@ -339,6 +339,9 @@ namespace melnoLia.Client.Config
 								}
 							} // end of while (source
 
+							if (input.ToLower().Equals("x"))
+								break;
+
 							s_ClientAuthentication = "yes";
 							// Save modified settings
 							CurrentSettings.setClientAuthentication(s_Gateway, s_ClientAuthentication);

@@ -88,6 +88,7 @@ namespace melnoLia.Client.Config.Tests
 			configure();
 			string before = File.ReadAllText(ConfigSingleton.getConfigFile());
 			Assert.Contains("UNSUCCESFUL", run("2|nowhere|X|"));
+			Assert.DoesNotContain("Client Authentication Enabled", run("2|host|1|X|X|"));
 			Assert.Equal(before, File.ReadAllText(ConfigSingleton.getConfigFile()));
 
 			string folder = Directory.CreateTempSubdirectory().FullName;
@@ -105,6 +106,9 @@ namespace melnoLia.Client.Config.Tests
 
 			Assert.Contains("Client Authentication Disabled", run("2||2|X|"));
 			Assert.Equal("no", setting("GATEWAY[@Name='host']/CLIENTAUTHENTICATION"));
+
+			CurrentSettings.setClientAuthentication(null, "yes");
+			Assert.Equal("yes", CurrentSettings.getClientAuthentication(null));
 		}
 
 		[Fact]

@@ -4,7 +4,7 @@ namespace melnoLia.Client.Config
 	{
         private static void Main(string[] args)
         {
-            ClientConfig c = new ClientConfig(args);
+            new ClientConfig(args);
         }
     }
 }

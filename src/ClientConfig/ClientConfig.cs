@@ -172,7 +172,7 @@ namespace melnoLia.Client.Config
 		{
 			string choice = "";
 			string defaultChoice = "";
-			while (!choice.ToUpper().Equals("X".ToUpper())) {
+			while (!choice.ToUpper().Equals("X")) {
 				try
 				{
 					if (choice == "")
@@ -588,7 +588,7 @@ namespace melnoLia.Client.Config
 				defaultValue = "";
 			}
 
-			return (ynInput.ToUpper().Equals("Y".ToUpper()));
+			return (ynInput.ToUpper().Equals("Y"));
 		}
 
 		private bool validateInput(string input, InputType inputType)

@@ -146,7 +146,6 @@ namespace melnoLia.Client.Config
 		private string promptForDefaultGateway()
 		{
 			string site;
-			string normalisedSite;
 
 			while (true) {
 				Console.Out.WriteLine("Please enter your default Gateway:");
@@ -157,15 +156,12 @@ namespace melnoLia.Client.Config
 				site = getInput("Gateway");
 
 				if ((site == "ixbezo") || (site == "host") || (site == "dev") || (site == "iveriqa")) {
-					normalisedSite = site;
-					break;
+					return site;
 				}
 
 				Console.Out.WriteLine("Invalid entry!");
 				Console.Out.WriteLine("");
 			}
-
-			return normalisedSite;
 		}
 
 		private void run()

@@ -777,8 +777,8 @@ namespace melnoLia.Client.Config
 
 		private void getInputGateway(string text)
 		{
-			string targetGateway = CurrentSettings.getGateway(null);
-			string previousGateway = String.IsNullOrEmpty(s_Gateway) ? targetGateway : s_Gateway;
+			string defaultGateway = CurrentSettings.getGateway(null);
+			string previousGateway = String.IsNullOrEmpty(s_Gateway) ? defaultGateway : s_Gateway;
 			string gateway = getInput(text, previousGateway);
 
 			if (gateway != s_Gateway)

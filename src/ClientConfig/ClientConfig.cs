@@ -473,7 +473,7 @@ namespace melnoLia.Client.Config
 		private string getInput(string prompt, string defaultValue, int maxLength)
 		{
 			string input = "";
-			bool done = true;
+			bool retry = true;
 
 			if (defaultValue != null)
 			{
@@ -481,9 +481,9 @@ namespace melnoLia.Client.Config
 			}
 			try
 			{
-				while (done)
+				while (retry)
 				{
-					done = false;
+					retry = false;
 
 					Console.Out.Write(prompt + ((defaultValue != null && !defaultValue.Equals("")) ? " [" + defaultValue + "]" : "") + " : ");
 					input = Console.ReadLine();
@@ -491,11 +491,11 @@ namespace melnoLia.Client.Config
 					if (maxLength > 0 && maxLength < input.Length)
 					{
 						Console.Out.WriteLine("  The entered value is too long. The maximum number of characters allowed is " + maxLength + ".\r\n");
-						done = true;
+						retry = true;
 					}
 					else if (input.Equals("") && defaultValue == null)
 					{
-						done = true;
+						retry = true;
 					}
 				}
 
